@@ -10,13 +10,13 @@ using Xunit;
 // under the display that xvfb-run gives the test run.
 public class HelperTests : IDisposable
 {
-    static readonly string Root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../"));
-    static readonly string Helper = Root + "src/bin/Debug/net48/_TestController.exe";
-    static readonly string Library = Root + "stubs/SampleLibrary/bin/Debug/net48/SampleLibrary.dll";
-    const string FormType = "SampleLibrary.SampleForm";
+    private static readonly string s_root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../"));
+    private static readonly string s_helper = s_root + "src/bin/Debug/net48/_TestController.exe";
+    private static readonly string s_library = s_root + "stubs/SampleLibrary/bin/Debug/net48/SampleLibrary.dll";
+    private const string FormType = "SampleLibrary.SampleForm";
 
-    readonly List<Process> started = new List<Process>();
-    readonly Process launcher;
+    private readonly List<Process> started = new List<Process>();
+    private readonly Process launcher;
 
     public HelperTests()
     {
@@ -32,7 +32,7 @@ public class HelperTests : IDisposable
         }
     }
 
-    Process Start(string fileName, params string[] args)
+    private Process Start(string fileName, params string[] args)
     {
         ProcessStartInfo info = new ProcessStartInfo(fileName, args) { RedirectStandardOutput = true };
         Process process = Process.Start(info);
@@ -40,12 +40,12 @@ public class HelperTests : IDisposable
         return process;
     }
 
-    Process StartHelper(params string[] args)
+    private Process StartHelper(params string[] args)
     {
-        return Start("mono", new[] { Helper }.Concat(args).ToArray());
+        return Start("mono", new[] { s_helper }.Concat(args).ToArray());
     }
 
-    string WaitForTitle(string pattern)
+    private string WaitForTitle(string pattern)
     {
         for (int i = 0; i < 80; i++)
         {
@@ -62,7 +62,7 @@ public class HelperTests : IDisposable
     [Fact]
     public void HostsTheFormUntilTheLauncherEnds()
     {
-        Process helper = StartHelper(Library, FormType, launcher.Id.ToString());
+        Process helper = StartHelper(s_library, FormType, launcher.Id.ToString());
 
         WaitForTitle("^Hello ");
         Thread.Sleep(2000);
@@ -75,7 +75,7 @@ public class HelperTests : IDisposable
     [Fact]
     public void ShowsTheCulturesSatelliteResourcesOfAShadowCopiedLibrary()
     {
-        StartHelper(Library, FormType, launcher.Id.ToString(), new Uri(Library).AbsoluteUri, "de");
+        StartHelper(s_library, FormType, launcher.Id.ToString(), new Uri(s_library).AbsoluteUri, "de");
 
         WaitForTitle("^Hallo ");
     }
@@ -83,13 +83,13 @@ public class HelperTests : IDisposable
     [Fact]
     public void ShadowCopiesTheLibraryUnlessNoShadowCopyIsGiven()
     {
-        Process helper = StartHelper(Library, FormType, launcher.Id.ToString());
-        Assert.NotEqual("Hello " + Library, WaitForTitle("^Hello "));
+        Process helper = StartHelper(s_library, FormType, launcher.Id.ToString());
+        Assert.NotEqual("Hello " + s_library, WaitForTitle("^Hello "));
         helper.Kill();
         helper.WaitForExit();
 
-        StartHelper(Library, FormType, launcher.Id.ToString(), "--noShadowCopy");
-        Assert.Equal("Hello " + Library, WaitForTitle("^Hello "));
+        StartHelper(s_library, FormType, launcher.Id.ToString(), "--noShadowCopy");
+        Assert.Equal("Hello " + s_library, WaitForTitle("^Hello "));
     }
 
     [Fact]
@@ -98,9 +98,9 @@ public class HelperTests : IDisposable
         string noProcess = int.MaxValue.ToString();
         string[][] starts =
         {
-            new[] { Library, FormType },
-            new[] { Library, FormType, noProcess },
-            new[] { Helper, "_TestController.Program", launcher.Id.ToString() },
+            new[] { s_library, FormType },
+            new[] { s_library, FormType, noProcess },
+            new[] { s_helper, "_TestController.Program", launcher.Id.ToString() },
         };
         foreach (string[] args in starts)
         {
