@@ -57,9 +57,10 @@ namespace _TestController
                 // here and the catch below ends the helper before the form is shown.
                 Process parentProcess = Process.GetProcessById(int.Parse(args[2]));
 
-                // Idle runs only when the message queue drains, so exit is noticed on the next
-                // idle pass after the parent ends, not at the moment it ends.
-                Application.Idle += (sender, e) =>
+                // A timer ticks whether or not the form gets other messages, so exit is noticed
+                // within one interval after the parent ends.
+                System.Windows.Forms.Timer parentExitTimer = new System.Windows.Forms.Timer() { Interval = 500 };
+                parentExitTimer.Tick += (sender, e) =>
                 {
                     // Temporary solution by reason of issues with Process.Exited event, and this event doesnt fires stable
                     if (parentProcess.HasExited)
@@ -67,6 +68,7 @@ namespace _TestController
                         Application.Exit();
                     }
                 };
+                parentExitTimer.Start();
 
                 // Start Application
                 Application.Run(form);
@@ -89,9 +91,9 @@ namespace _TestController
             string typeName = args[1];
 
             Assembly assembly = Assembly.LoadFrom(assemblyLocation);
-            // CreateInstance returns null for an unknown type name, and the cast throws if the
-            // type is not a Form.
-            Form form = (Form)assembly.CreateInstance(typeName);
+            // GetType throws for an unknown type name, and the cast throws if the type is not a
+            // Form.
+            Form form = (Form)Activator.CreateInstance(assembly.GetType(typeName, true));
 
             return form;
         }

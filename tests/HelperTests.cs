@@ -101,6 +101,7 @@ public class HelperTests : IDisposable
             new[] { s_library, FormType },
             new[] { s_library, FormType, noProcess },
             new[] { s_helper, "_TestController.Program", launcher.Id.ToString() },
+            new[] { s_library, "SampleLibrary.NoSuchForm", launcher.Id.ToString() },
         };
         foreach (string[] args in starts)
         {
