@@ -47,8 +47,7 @@ namespace _TestController
                 // flag can sit in any position.
                 if(!Array.Exists( args , ( string elem ) => elem == CMDLINE_OPTION_NOSHADOWCOPY ) )
                 {
-                    AppDomain currentDomain = AppDomain.CurrentDomain;
-                    currentDomain.SetShadowCopyFiles();
+                    AppDomain.CurrentDomain.SetShadowCopyFiles();
                 }
 
 
@@ -93,9 +92,7 @@ namespace _TestController
             Assembly assembly = Assembly.LoadFrom(assemblyLocation);
             // GetType throws for an unknown type name, and the cast throws if the type is not a
             // Form.
-            Form form = (Form)Activator.CreateInstance(assembly.GetType(typeName, true));
-
-            return form;
+            return (Form)Activator.CreateInstance(assembly.GetType(typeName, true));
         }
 
         private static string GetSatelliteAssemblyPath(string stAssemblyLocation, string stCultureName)
