@@ -117,12 +117,12 @@ namespace _TestController
                 AssemblyName an = new AssemblyName(args.Name);
 
                 // Compute asemblies name that looking for. Example: for MyApp.Host it will looks like MyApp.Host.resources
-                string str = System.IO.Path.GetFileNameWithoutExtension(s_assemblyCodeBase) + ".resources";
+                string stResourcesName = System.IO.Path.GetFileNameWithoutExtension(s_assemblyCodeBase) + ".resources";
                 // Only the hosted assembly's own satellite is served; every other failed bind
                 // returns null so normal probing continues.
-                if (!an.Name.Equals(str, StringComparison.InvariantCultureIgnoreCase))
+                if (!an.Name.Equals(stResourcesName, StringComparison.InvariantCultureIgnoreCase))
                 {
-                    Trace.WriteLine(String.Format("OnAssemblyResolve: Failed to load assembly '{0}' != '{1}'", args.Name, str));
+                    Trace.WriteLine(String.Format("OnAssemblyResolve: Failed to load assembly '{0}' != '{1}'", args.Name, stResourcesName));
                     return null;
                 }
 
